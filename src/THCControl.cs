@@ -242,7 +242,8 @@ namespace ZennoRix.THC
 						if ( (data != null) &&  ( ep.Address.Equals(instance.IP) ) )
 						{
 							// пакет пришел - устройство на связи
-							instance.currentMode = ConnectionState.Online;
+							if (instance.currentMode != ConnectionState.CloseSession)
+								instance.currentMode = ConnectionState.Online;
 
 							instance.ReadReceivedData(data, ep);
 						}

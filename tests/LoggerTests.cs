@@ -10,16 +10,25 @@ namespace ZennoRix.THC.Tests
     public class LoggerTests
     {
         /// <summary>
-        /// The log file's lines. The resource stand-in hands back each id as its text, so the data
+        /// The path of a log file. The resource stand-in hands back each id as its text, so the data
         /// folder is 1064 and the log and first backup end in 1076 and 1088.
         /// </summary>
+        internal static string LogPath(string a_name, string a_suffix = "1076")
+        {
+            return Path.Combine(Environment.CurrentDirectory, "1064", a_name + a_suffix);
+        }
+
         internal static string[] ReadLog(string a_name, string a_suffix = "1076")
         {
-            string path = Path.Combine(Environment.CurrentDirectory, "1064", a_name + a_suffix);
-            if (!File.Exists(path))
+            try
+            {
+                using (StreamReader reader = new StreamReader(new FileStream(LogPath(a_name, a_suffix), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                    return reader.ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            }
+            catch (IOException)
+            {
                 return new string[0];
-            using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
-                return reader.ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            }
         }
 
         internal static bool LogHas(string a_name, string a_line)
@@ -72,6 +81,20 @@ namespace ZennoRix.THC.Tests
             Assert.Equal("183811904", lines[6]);
             Assert.StartsWith("01934", lines[7]);
             Assert.Equal("1964", lines[8]);
+        }
+
+        [Fact]
+        public void Control_logging_constructor_Logging_and_Log_write_into_the_log()
+        {
+            foreach (string name in new[] { "Управляющая служба", "switched" })
+                if (File.Exists(LogPath(name)))
+                    File.Delete(LogPath(name));
+            THCControl thc = new THCControl(true, "control start");
+            WaitFor(() => LogHas("Управляющая служба", "control start"));
+
+            thc.Logging(true, "switched", "switched start");
+            WaitFor(() => LogHas("switched", "switched start"));
+            WaitFor(() => { thc.Log("message"); return LogHas("switched", "message"); });
         }
     }
 }

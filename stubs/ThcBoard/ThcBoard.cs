@@ -127,12 +127,14 @@ namespace ZennoRix.THC.Board
                         break;
                     }
                     double value = THCData.ConvertInternalToDouble(Convertor.ToUInt32(p, 8));
-                    tables[table][Raw()] = value;
-                    fields = "table " + table + ": raw " + Raw() + " = " + value + " V";
+                    uint raw = Raw();
+                    tables[table][raw] = value;
+                    fields = "table " + table + ": raw " + raw + " = " + value + " V";
                     break;
                 case Commands.CMD_CALIBRATION_GET:
+                    Dictionary<uint, double> entries = tables[p[7] & 3];
                     THCCalTable caltable = new THCCalTable();
-                    foreach (KeyValuePair<uint, double> entry in tables[p[7] & 3])
+                    foreach (KeyValuePair<uint, double> entry in entries)
                         caltable.AddData((int)entry.Key, entry.Value);
                     byte[] body = caltable.GetPacketData();
                     byte[] reply = new byte[8 + body.Length + 1];
@@ -141,7 +143,7 @@ namespace ZennoRix.THC.Board
                     body.CopyTo(reply, 8);
                     reply[reply.Length - 1] = (byte)(0x100 - Sum(reply));
                     socket.Send(reply, reply.Length, from);
-                    fields = "table " + (p[7] & 3) + ", " + tables[p[7] & 3].Count + " entries";
+                    fields = "table " + (p[7] & 3) + ", " + entries.Count + " entries";
                     break;
                 case Commands.CMD_CHANGE_IP:
                     fields = "words " + Convertor.ToUInt32(p, 8).ToString("X8") + " " + Convertor.ToUInt32(p, 12).ToString("X8")

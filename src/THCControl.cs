@@ -286,8 +286,9 @@ namespace ZennoRix.THC
 
 					// Handlers run on the receive thread, so subscribers must marshal to their own
 					// thread before touching UI.
-					if (OnRecieveData != null)
-						OnRecieveData(thc);
+					ReceiveDataDelegate handler = OnRecieveData;
+					if (handler != null)
+						handler(thc);
 				}
 				else
 				{
@@ -299,8 +300,9 @@ namespace ZennoRix.THC
 						if (pLogger != null)
 							pLogger.AddTHCCalibration(cal);
 
-						if (OnRecieveCalibration != null)
-							OnRecieveCalibration(cal);
+						ReceiveCalibrationDelegate handler = OnRecieveCalibration;
+						if (handler != null)
+							handler(cal);
 					}
 					else
 					{
@@ -310,8 +312,9 @@ namespace ZennoRix.THC
 
 						if (ipdd != null)
 						{
-							if (OnRecieveIdent != null)
-								OnRecieveIdent(ipdd);
+							ReceiveIdentDelegate handler = OnRecieveIdent;
+							if (handler != null)
+								handler(ipdd);
 						}
 						else
 						{
@@ -385,12 +388,12 @@ namespace ZennoRix.THC
 					// привязка сокета к адресу
 					try
 					{
-						// If an address cannot be bound, its socket stays unsent and ci is not
-						// advanced. The next address then reuses and overwrites that slot, and the
-						// read loop below still finds it non-null.
+						// If an address cannot be bound, its socket is closed, its slot cleared and
+						// ci is not advanced, so the next address reuses that slot and the read loop
+						// below skips an empty one.
 						s[ci].Bind(new System.Net.IPEndPoint(ip, 0));
 					}
-					catch (Exception){ continue; }
+					catch (Exception){ s[ci].Close(); s[ci] = null; continue; }
 
 					// разрешаем широковещательную рассылку
 					s[ci].EnableBroadcast = true;
@@ -453,6 +456,10 @@ namespace ZennoRix.THC
 				catch (Exception ex)
 				{
 					throw new System.Exception("Discover Device Error. Exception Message:" + ex.Message);
+				}
+				finally
+				{
+					ss.Close();
 				};
 			}
 
@@ -617,6 +624,7 @@ namespace ZennoRix.THC
 			if (pLogger != null)
 				pLogger.AddString("Подключение к устройству " + destIP.ToString());
 
+			udpRecieveSocket.Close();
 			// создание сокета
 			udpRecieveSocket = new UdpClient();
 

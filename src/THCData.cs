@@ -57,9 +57,9 @@ namespace ZennoRix.THC
 			MoveUP = (t1 & (UInt32)(1 << 16)) != (UInt32)0;                
 			MoveDOWN = (t1 & (UInt32)(1 << 17)) != (UInt32)0;
 
-			// Reading offsets 16..19 only needs 20 bytes, but the test demands more than 20, so a
-			// packet of exactly 20 bytes gets zero currents.
-			if (packet.Length > 20)
+			// The current word at offsets 16..19 is read when the packet holds it, that is from
+			// 20 bytes on; a shorter packet gets zero currents.
+			if (packet.Length >= 20)
 			{
 				t2 = ReadUInt32(packet, 16);
 

@@ -49,7 +49,7 @@ namespace ZennoRix.THC.Tests
         }
 
         [Fact]
-        public void Each_status_bit_sets_its_own_flag_and_currents_need_more_than_20_bytes()
+        public void Each_status_bit_sets_its_own_flag_and_a_20_byte_packet_holds_the_currents()
         {
             for (int bit = 12; bit <= 18; bit++)
             {
@@ -57,8 +57,11 @@ namespace ZennoRix.THC.Tests
                 bool[] flags = { data.MovementEnabled, data.RegulationEnabled, data.TorchOn, data.ArcOK, data.MoveUP, data.MoveDOWN, data.PierceOver };
                 Assert.Equal(new[] { 12, 13, 14, 15, 16, 17, 18 }.Select(b => b == bit), flags);
                 Assert.Equal(0u, data.raw);
-                Assert.Equal(0u, data.Current + data.CurrentMinRAW + data.CurrentMaxRAW);
+                Assert.Equal(new uint[] { 50, 100, 5 }, new[] { data.CurrentMinRAW, data.CurrentMaxRAW, data.Current });
             }
+
+            THCData shorter = new THCData(Status(16, 0, 0, 0));
+            Assert.Equal(0u, shorter.Current + shorter.CurrentMinRAW + shorter.CurrentMaxRAW);
         }
 
         [Fact]

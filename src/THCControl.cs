@@ -401,7 +401,7 @@ namespace ZennoRix.THC
 					// неблокирующий режим для приема ответов
 					s[ci].Blocking = false;
 
-					s[ci].SendTo(packet, new System.Net.IPEndPoint(System.Net.IPAddress.Broadcast, 32453));
+					s[ci].SendTo(packet, new System.Net.IPEndPoint(System.Net.IPAddress.Broadcast, THCConstants.cADCPort));
 
 					// переходим на следующий сокет
 					ci++;
@@ -425,20 +425,20 @@ namespace ZennoRix.THC
 				// идем по всем пакетам с этого сокета
 				try
 				{ 
-					System.Net.EndPoint ep = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 32453);
+					System.Net.EndPoint ep = new System.Net.IPEndPoint(System.Net.IPAddress.Any, THCConstants.cADCPort);
 
 					// цикл по пришедшим пакетам
 					while (true) 
 					{
 						// On a non-blocking socket, ReceiveFrom throws a SocketException (would
 						// block) once the queue is empty. That ends the loop and is caught below.
-						int if_rcv=ss.ReceiveFrom(discover_search, ref ep);
+						int rcv_len=ss.ReceiveFrom(discover_search, ref ep);
 	
 						// A zero-length datagram also ends reading from this socket.
-						if ((if_rcv) == 0)	break;
+						if (rcv_len == 0)	break;
 
 						// разбор пришедшего пакета
-						ZennoRix.Devices.IPDevDescr ipdd = ParseDevice(discover_search, if_rcv, ep);
+						ZennoRix.Devices.IPDevDescr ipdd = ParseDevice(discover_search, rcv_len, ep);
 
 						// Если это нормально сформированный пакет то вывод в список
 						if ( (ipdd != null) && (list.BinarySearch(ipdd)<0) )
@@ -496,13 +496,13 @@ namespace ZennoRix.THC
 			}
 
 			// идентификационный пакет имеет фиксированную длину
-			if (datlen != 24)
+			if (datlen != THCConstants.cIdentPackSize)
 			{
 				return null;
 			}
 
 			// идентификация начала пакета
-			if (Convertor.ToUInt32(dat,0) != 0x57433246)
+			if (Convertor.ToUInt32(dat,0) != THCConstants.cTHCSignature)
 			{
 				return null;
 			}
@@ -526,7 +526,7 @@ namespace ZennoRix.THC
 
 			// The uint is widened to long for the IPAddress constructor; this keeps the same byte
 			// order as Convertor returned.
-			return new ZennoRix.Devices.IPDevDescr(description, new System.Net.IPAddress((long)ip_addr), null, null, null, !has_addr);
+			return new ZennoRix.Devices.IPDevDescr(description, new System.Net.IPAddress(ip_addr), null, null, null, !has_addr);
 
 		}
 		#endregion
@@ -642,7 +642,7 @@ namespace ZennoRix.THC
 				// Connecting the UdpClient fixes the default remote endpoint at port 32453, so
 				// Send can later be called without an address. On Windows a connected UDP socket
 				// also drops datagrams from other sources.
-				udpRecieveSocket.Connect(IP, 32453);
+				udpRecieveSocket.Connect(IP, THCConstants.cADCPort);
 
 				// запускаем фоновый поток приема данных
 				recieveResult = task.BeginInvoke(this, null, null);
@@ -868,31 +868,31 @@ namespace ZennoRix.THC
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		static private byte[] BuildCommandPacket(Commands command)
 		{
-			int paclab = 0;
+			int paclen = 0;
 			byte[] d = null;
 
 			switch (command)
 			{
 				case Commands.CMD_DISCOVER:
 
-					// paclab is the full packet length in bytes and is also written into byte 5.
+					// paclen is the full packet length in bytes and is also written into byte 5.
 					// The payload of every command starts at offset 8.
-					paclab = 8;
+					paclen = THCConstants.cDiscoverPackSize;
 					break;
 
 				case Commands.CMD_CHANGE_IP:
 
-					paclab = 24;
+					paclen = THCConstants.cChangeIPPackSize;
 					break;
 
 				case Commands.CMD_CONTROL:
 
-					paclab = 16;
+					paclen = THCConstants.cControlPackSize;
 					break;
 
 				case Commands.CMD_BOOTLOADER:
 
-					paclab = 12;
+					paclen = THCConstants.cBootloaderPackSize;
 					break;
 
 				case Commands.CMD_CALIBRATION_TAB_SET:
@@ -901,24 +901,24 @@ namespace ZennoRix.THC
 
 				case Commands.CMD_CALIBRATION:
 
-					paclab = 12;
+					paclen = THCConstants.cCalibrationPackSize;
 					break;
 
 				case Commands.CMD_SET_VOLTAGE:
 
-					paclab = 20;
+					paclen = THCConstants.cVoltagePackSize;
 					break;
 
 				case Commands.CMD_CALIBRATION_GET:
 
-					paclab = 8;
+					paclen = THCConstants.cCalibrationGetPackSize;
 					break;
 
 				// Subscribe and unsubscribe share a length and layout and differ only in the
 				// command code in byte 4.
 				case Commands.CMD_SUBSCRIBE  :
 				case Commands.CMD_UNSUBSCRIBE  :
-					paclab = 16;
+					paclen = THCConstants.cSubscribePackSize;
 					break;
 
 				default:
@@ -926,14 +926,14 @@ namespace ZennoRix.THC
 			}
 
 			// получение буфера
-			d = new byte[paclab];
+			d = new byte[paclen];
 
 			// заполняем буфер сигнатурой, командным кодом и длиной пакета
-			Convertor.UInt32ToArray(0x57433246, d, 0);
+			Convertor.UInt32ToArray(THCConstants.cTHCSignature, d, 0);
 			// Header layout: bytes 0–3 signature, byte 4 command, byte 5 length, byte 6 checksum,
 			// byte 7 flags or table number.
 			d[4] = (byte)command;
-			d[5] = (byte)paclab;
+			d[5] = (byte)paclen;
 
 			return d;
 		}
@@ -984,37 +984,37 @@ namespace ZennoRix.THC
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		static private byte[] BuildChangeIpPacket(uint serial, uint addr, uint mask, uint gw)
 		{
-			byte[] CreateResetToDefaultPacket = BuildCommandPacket(Commands.CMD_CHANGE_IP);
-			Convertor.UInt32ToArray(serial, CreateResetToDefaultPacket, 8);
-			Convertor.UInt32ToArray(addr, CreateResetToDefaultPacket, 12);
-			Convertor.UInt32ToArray(mask, CreateResetToDefaultPacket, 16);
-			Convertor.UInt32ToArray(gw, CreateResetToDefaultPacket, 20);
-			return CreateResetToDefaultPacket;
+			byte[] ChangeIpPacketByteArray = BuildCommandPacket(Commands.CMD_CHANGE_IP);
+			Convertor.UInt32ToArray(serial, ChangeIpPacketByteArray, 8);
+			Convertor.UInt32ToArray(addr, ChangeIpPacketByteArray, 12);
+			Convertor.UInt32ToArray(mask, ChangeIpPacketByteArray, 16);
+			Convertor.UInt32ToArray(gw, ChangeIpPacketByteArray, 20);
+			return ChangeIpPacketByteArray;
 		}
 
 		// ПАКЕТ СМЕНЫ АДРЕСА СТАРОГО ФОРМАТА (без серийного номера)
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		static private byte[] BuildIpDefaultPacket(uint addr, uint mask, uint gw)
 		{
-			byte[] CreateResetToDefaultPacket = BuildCommandPacket(Commands.CMD_CHANGE_IP);
+			byte[] IpDefaultPacketByteArray = BuildCommandPacket(Commands.CMD_CHANGE_IP);
 
 			// This older layout has no serial number, so the address fields start at offset 8 and
 			// the last 4 bytes of the 24-byte packet stay zero.
-			Convertor.UInt32ToArray(addr, CreateResetToDefaultPacket, 8);
-			Convertor.UInt32ToArray(mask, CreateResetToDefaultPacket, 12);
-			Convertor.UInt32ToArray(gw, CreateResetToDefaultPacket, 16);
+			Convertor.UInt32ToArray(addr, IpDefaultPacketByteArray, 8);
+			Convertor.UInt32ToArray(mask, IpDefaultPacketByteArray, 12);
+			Convertor.UInt32ToArray(gw, IpDefaultPacketByteArray, 16);
 
-			return CreateResetToDefaultPacket;
+			return IpDefaultPacketByteArray;
 		}
 
 		///<summary>ПАКЕТ ЗАПУСКА ДЕВАЙСА В БУТЛОАДЕР</summary>
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		static private byte[] BuildBootloaderPacket(ZennoRix.Devices.DevDescr device)
 		{
-			byte[] f913_reset_packet = BuildCommandPacket(Commands.CMD_BOOTLOADER);
-			Convertor.UInt32ToArray(device.Serial, f913_reset_packet, 8);
+			byte[] BootloaderPacketByteArray = BuildCommandPacket(Commands.CMD_BOOTLOADER);
+			Convertor.UInt32ToArray(device.Serial, BootloaderPacketByteArray, 8);
 
-			return f913_reset_packet;
+			return BootloaderPacketByteArray;
 		}
 		#endregion
 
@@ -1049,7 +1049,7 @@ namespace ZennoRix.THC
 			// Byte 7 packs the table number into bits 1–2 and sets bit 0 to request the flash
 			// write. Example: table 2 gives (2<<1)+1 = 5. The same command without bit 0 carries a
 			// calibration value.
-			CalibrationFlashTablePacketByteArray[7] = (byte)((((uint)(table_number) & 3) << 1) + 1);
+			CalibrationFlashTablePacketByteArray[7] = (byte)(((table_number & 3) << 1) + 1);
 			return CalibrationFlashTablePacketByteArray;
 		}
 
@@ -1059,13 +1059,13 @@ namespace ZennoRix.THC
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		static private byte[] BuildCalibrationPacket(double voltage, uint table_number)
 		{
-			byte[] CalibrationFlashTablePacketByteArray =
+			byte[] CalibrationPacketByteArray =
 					BuildCommandPacket(Commands.CMD_CALIBRATION);
-			Convertor.UInt32ToArray(THCData.ConvertDoubleToInternal(voltage), CalibrationFlashTablePacketByteArray, 8);
+			Convertor.UInt32ToArray(THCData.ConvertDoubleToInternal(voltage), CalibrationPacketByteArray, 8);
 			// Bit 0 is left clear here, which marks a calibration value and not a flash request.
 			// Table 3 gives 6.
-			CalibrationFlashTablePacketByteArray[7] = (byte)(((uint)(table_number) & 3) << 1);
-			return CalibrationFlashTablePacketByteArray;
+			CalibrationPacketByteArray[7] = (byte)((table_number & 3) << 1);
+			return CalibrationPacketByteArray;
 		}
 
 		///<summary>ПОДГОТОВИТЬ ПАКЕТ НАПРЯЖЕНИЯ</summary>
@@ -1082,7 +1082,7 @@ namespace ZennoRix.THC
 			Convertor.UInt32ToArray(THCData.ConvertDoubleToInternal(hysteresis), VoltagePacketByteArray, 16);
 			// Only tables 0–3 can be addressed; higher numbers wrap. For example, 5 becomes table
 			// 1.
-			VoltagePacketByteArray[7] = (byte)((uint)table_number & 3);
+			VoltagePacketByteArray[7] = (byte)(table_number & 3);
 			return VoltagePacketByteArray;
 		}
 
@@ -1093,7 +1093,7 @@ namespace ZennoRix.THC
 			byte[] CalibrationGetPacketByteArray =
 
 				BuildCommandPacket(Commands.CMD_CALIBRATION_GET);
-			CalibrationGetPacketByteArray[7] = (byte)((uint)table_number & 3);
+			CalibrationGetPacketByteArray[7] = (byte)(table_number & 3);
 			return CalibrationGetPacketByteArray;
 		}
 		#endregion
@@ -1104,12 +1104,12 @@ namespace ZennoRix.THC
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		static byte ComputeChecksum(byte[] data)
 		{
-			byte cnt = 0;
+			byte sum = 0;
 			for (int t = 0; t < data.Length; t++)
 			{
-				cnt = (byte)(cnt + data[t]);
+				sum = (byte)(sum + data[t]);
 			}
-			return cnt;
+			return sum;
 		}
 
 		/// <summary> Запись контрольной суммы в пакет (байт 6)</summary>
@@ -1138,7 +1138,7 @@ namespace ZennoRix.THC
 		{
 			// A new CommUDP is created for every broadcast, so these static senders work without a
 			// connected instance.
-			new ZennoRix.Communication.CommUDP().send_bcast(ToChecksummedPacket(packet), 32453);
+			new ZennoRix.Communication.CommUDP().send_bcast(ToChecksummedPacket(packet), THCConstants.cADCPort);
 		}
 
 		/// <summary>
@@ -1180,13 +1180,13 @@ namespace ZennoRix.THC
 		{
 			// Status packets are at least 20 bytes long; shorter ones fall through to the
 			// calibration and ident parsers.
-			if (data.Length < 20)	return null;
+			if (data.Length < THCConstants.cMeasurementPackSize)	return null;
 
-			if (Convertor.ToUInt32(data, 0) != 0x57433246)	return null;
+			if (Convertor.ToUInt32(data, 0) != THCConstants.cTHCSignature)	return null;
 
-			// A value of uint.MaxValue at offset 4 marks a calibration packet, so the status
+			// The calibration data marker at offset 4 marks a calibration packet, so the status
 			// parser turns it down and ParseCalibrationData accepts it.
-			if (Convertor.ToUInt32(data, 4) == uint.MaxValue)	return null;
+			if (Convertor.ToUInt32(data, 4) == THCConstants.cCalibrationDataMarker)	return null;
 
 			// A valid packet sums to zero over all its bytes, checksum byte included, which
 			// matches how ToChecksummedPacket fills byte 6.
@@ -1201,11 +1201,11 @@ namespace ZennoRix.THC
 		{
 			// There is no length check here. A buffer shorter than 8 bytes makes the read throw,
 			// and ReadReceivedData catches that by closing the session.
-			if (Convertor.ToUInt32(data, 0) != 0x57433246)	return null;
+			if (Convertor.ToUInt32(data, 0) != THCConstants.cTHCSignature)	return null;
 
-			// This is the reverse of the status test. Only packets with uint.MaxValue at offset 4
-			// count as calibration data, so a packet can never match both parsers.
-			if (Convertor.ToUInt32(data, 4) != uint.MaxValue)	return null;
+			// This is the reverse of the status test. Only packets with the marker at offset 4 count
+			// as calibration data, so a packet can never match both parsers.
+			if (Convertor.ToUInt32(data, 4) != THCConstants.cCalibrationDataMarker)	return null;
 
 			if (ComputeChecksum(data) != 0)	return null;
 

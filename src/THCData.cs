@@ -41,33 +41,33 @@ namespace ZennoRix.THC
 			// offset 12, optional current word at offset 16. The packet must hold at least 16
 			// bytes, or ReadUInt32 throws IndexOutOfRangeException.
 			t1 = ReadUInt32(packet, 8);
-            raw = t1 & (UInt32)4095;
+            raw = t1 & 4095;
             Voltage = ConvertRawToVoltage(ReadUInt32(packet, 12));
             Time = ReadUInt32(packet, 4);
 
             // Status word bits: 12 movement, 13 regulation, 14 torch, 15 arc OK, 16 up, 17 down,
             // 18 pierce over. PierceOver is read out of bit order, so keep this mapping when
             // editing.
-            MovementEnabled = (t1 & (UInt32)(1 << 12)) != (UInt32)0;
-            RegulationEnabled = (t1 & (UInt32)(1 << 13)) != (UInt32)0;
-            PierceOver = (t1 & (UInt32)(1 << 18)) != (UInt32)0;
-            TorchOn = (t1 & (UInt32)(1 << 14)) != (UInt32)0;
-            ArcOK = (t1 & (UInt32)(1 << 15)) != (UInt32)0;
+            MovementEnabled = (t1 & (1 << 12)) != 0;
+            RegulationEnabled = (t1 & (1 << 13)) != 0;
+            PierceOver = (t1 & (1 << 18)) != 0;
+            TorchOn = (t1 & (1 << 14)) != 0;
+            ArcOK = (t1 & (1 << 15)) != 0;
 
-			MoveUP = (t1 & (UInt32)(1 << 16)) != (UInt32)0;                
-			MoveDOWN = (t1 & (UInt32)(1 << 17)) != (UInt32)0;
+			MoveUP = (t1 & (1 << 16)) != 0;                
+			MoveDOWN = (t1 & (1 << 17)) != 0;
 
 			// The current word at offsets 16..19 is read when the packet holds it, that is from
 			// 20 bytes on; a shorter packet gets zero currents.
-			if (packet.Length >= 20)
+			if (packet.Length >= THCConstants.cMeasurementPackSize)
 			{
 				t2 = ReadUInt32(packet, 16);
 
 				// Bits 0..11 hold the minimum, bits 12..23 the maximum and bits 24..31 the
 				// current. For example, 0x05064032 gives min 0x032 = 50, max 0x064 = 100 and
 				// current 0x05 = 5.
-				CurrentMinRAW = t2 & (UInt32)(4095 << 0);				
-				CurrentMaxRAW = (t2 >> 12) & (UInt32)(4095);
+				CurrentMinRAW = t2 & 4095;				
+				CurrentMaxRAW = (t2 >> 12) & 4095;
 				Current = (t2 >> 24) & 255;
             }
             else
@@ -77,14 +77,14 @@ namespace ZennoRix.THC
         }
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private UInt32 ReadUInt32(byte[] o, int ab)
+		private UInt32 ReadUInt32(byte[] packet, int offset)
 		{
-			// Little-endian: byte ab is the least significant. For example, bytes 0x10 0x00 0x01
-			// 0x00 give 0x00010010 = 65552.
-			return (UInt32)((UInt32)(o[ab + 0]) +
-				((UInt32)(o[ab + 1]) << 8) +
-				((UInt32)(o[ab + 2]) << 16) +
-				((UInt32)(o[ab + 3]) << 24));
+			// Little-endian: the byte at offset is the least significant. For example, bytes 0x10
+			// 0x00 0x01 0x00 give 0x00010010 = 65552.
+			return (UInt32)(packet[offset + 0]) +
+				((UInt32)(packet[offset + 1]) << 8) +
+				((UInt32)(packet[offset + 2]) << 16) +
+				((UInt32)(packet[offset + 3]) << 24);
 		}
 
         // Convert UInt32 value to double using a new 16.16 format
@@ -92,22 +92,22 @@ namespace ZennoRix.THC
 		public static double ConvertInternalToDouble(UInt32 value)
 		{
 			// Unsigned 16.16 fixed point: 0x00018000 = 98304, and 98304 / 65536 = 1.5.
-			int scaler = (1 << 16);
-			return (double)value / (double)scaler;
+			int scaler = (1 << THCConstants.cTHCADCVoltSift);
+			return value / (double)scaler;
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static double ConvertInternalOldToDouble(UInt16 value)
 		{
 			// Older 12.4 format: 24 / 16 = 1.5.
-			int scaler = (1 << 4);
-			return (double)value / (double)scaler;
+			int scaler = (1 << THCConstants.cTHCADCVoltSift_old);
+			return value / (double)scaler;
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static UInt32 ConvertDoubleToInternal(double value)
 		{            
-			int scaler = (1 << 16);
+			int scaler = (1 << THCConstants.cTHCADCVoltSift);
 			// The cast truncates toward zero, so 1.99999 gives 131071, not 131072. Negative values
 			// or values of 65536 and above do not fit in UInt32, and the result is undefined in an
 			// unchecked context.

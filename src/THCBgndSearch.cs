@@ -29,8 +29,6 @@ namespace ZennoRix.THC
         private static void threadfunc()
         {
             IPDevDescr found_dev = null;
-            object lcl;
-            bool take;
             while (!stop_search)
             {
                 DevDescr tmp;
@@ -38,20 +36,11 @@ namespace ZennoRix.THC
                 {
                     tmp = dev_to_search;
                 }
-                // A null target is passed through as is; the cast requires SearchDevice to return
-                // an IPDevDescr or null.
-                found_dev = (IPDevDescr)THCControl.SearchDevice(tmp, Logger);
-                lcl = mutex;
-                take = false;
-                try
+                // A null target is passed through as is.
+                found_dev = THCControl.SearchDevice(tmp, Logger);
+                lock (mutex)
                 {
-                    Monitor.Enter(lcl, ref take);
                     founded_dev = found_dev;
-                }
-                finally 
-                { 
-                    if (take)
-                        Monitor.Exit(lcl);
                 }
                 // stop_search is checked only once per pass, so after stop() the loop can still
                 // finish one search plus this five second sleep.
@@ -64,17 +53,9 @@ namespace ZennoRix.THC
         /// </summary>
         public static void set_dev_to_search(DevDescr a_dev_to_search)
         {
-            object lcl = mutex;
-            bool take = false;
-            try
+            lock (mutex)
             {
-                Monitor.Enter(lcl, ref take);
                 dev_to_search = a_dev_to_search;
-            }
-            finally
-            {
-                if (take)
-                    Monitor.Exit(lcl);
             }
         }
         /// <summary>
@@ -92,17 +73,9 @@ namespace ZennoRix.THC
         /// </summary>
         public static void stop()
         {
-            bool take = false;
-            object lcl = mutex;
-            try
+            lock (mutex)
             {
-                Monitor.Enter(lcl, ref take);
                 stop_search = true;
-            }
-            finally 
-            { 
-                if (take)
-                    Monitor.Exit(lcl);
             }
         }
         /// <summary>
@@ -111,17 +84,9 @@ namespace ZennoRix.THC
         /// </summary>
         public static IPDevDescr found()
         {
-            bool take = false;
-            object lcl = mutex;
-            try
+            lock (mutex)
             {
-                Monitor.Enter(lcl, ref take);
                 return founded_dev;
-            }
-            finally 
-            { 
-                if (take)
-                    Monitor.Exit(lcl);
             }
         }
     }

@@ -46,7 +46,7 @@ namespace ZennoRix.THC
 
 				if (!Directory.Exists(th_datadir))
 				{
-					Directory.CreateDirectory(Path.Combine(new string[] { th_datadir }));
+					Directory.CreateDirectory(th_datadir);
 				}
 
 				// The order must run oldest first. Each File.Move fails if its target already
@@ -92,45 +92,45 @@ namespace ZennoRix.THC
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private void DeleteOldLogFiles(string th_fDir)
+		private void DeleteOldLogFiles(string logPath)
 		{
-			string text;
-            string text2;
-            string text3;
-            string[] array;
-            string[] array2;
+			string logFile;
+            string backup1;
+            string backup2;
+            string[] oldLogs1;
+            string[] oldLogs2;
 
 			try
             {
 				// Only the log and the first two backup names are removed here. A failure anywhere
 				// in the try skips the remaining deletes without any notice.
-				text = th_fDir + (string)GetResourceString(1076);
-				text2 = th_fDir + (string)GetResourceString(1088);
-				text3 = th_fDir + (string)GetResourceString(1104);
+				logFile = logPath + (string)GetResourceString(1076);
+				backup1 = logPath + (string)GetResourceString(1088);
+				backup2 = logPath + (string)GetResourceString(1104);
 
-				array = Directory.GetFiles((string)GetCurrentDirectory(), (string)GetResourceString(1152));
-				array2 = Directory.GetFiles((string)GetCurrentDirectory(), (string)GetResourceString(1190));
+				oldLogs1 = Directory.GetFiles((string)GetCurrentDirectory(), (string)GetResourceString(1152));
+				oldLogs2 = Directory.GetFiles((string)GetCurrentDirectory(), (string)GetResourceString(1190));
 
-				if (File.Exists(text))
+				if (File.Exists(logFile))
 				{
-					File.Delete(text);
+					File.Delete(logFile);
 				}
-				if (File.Exists(text2))
+				if (File.Exists(backup1))
 				{
-					File.Delete(text2);
+					File.Delete(backup1);
 				}
-				if (File.Exists(text3))
+				if (File.Exists(backup2))
 				{
-					File.Delete(text3);
+					File.Delete(backup2);
 				}
 
-				for (int i = 0; i < array.Length; i++)
+				for (int i = 0; i < oldLogs1.Length; i++)
 				{
-					File.Delete(array[i]);
+					File.Delete(oldLogs1[i]);
 				}
-				for (int i = 0; i < array2.Length; i++)
+				for (int i = 0; i < oldLogs2.Length; i++)
 				{
-					File.Delete(array2[i]);
+					File.Delete(oldLogs2[i]);
 				}
             }
             catch
@@ -340,7 +340,7 @@ namespace ZennoRix.THC
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		internal static void SetAutoFlush(object o, bool ab)
 		{
-			((StreamWriter)o).AutoFlush = (bool)ab;
+			((StreamWriter)o).AutoFlush = ab;
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
